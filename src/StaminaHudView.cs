@@ -530,7 +530,7 @@ namespace StaminaStatsTalvara
             HudValuePresentation mainPresentation = HudValuePresentation.Create(
                 Plugin.ShowStamina.Value ? previousRoundedByItem[0] : 0,
                 Plugin.ShowStamina.Value,
-                available: true,
+                sourceVisible: true,
                 Plugin.ShowZeroValues.Value);
             ApplyPresentation(staminaText, mainPresentation, bonus: false, decimalPlaces, ref staminaPresentationState);
 
@@ -540,7 +540,7 @@ namespace StaminaStatsTalvara
             HudValuePresentation bonusPresentation = HudValuePresentation.Create(
                 NumericRounding.RoundIndependent(bonusValue, decimalPlaces, bonusMode),
                 Plugin.ShowBonusStamina.Value,
-                available: true,
+                sourceVisible: true,
                 Plugin.ShowZeroValues.Value);
             ApplyPresentation(bonusText, bonusPresentation, bonus: true, decimalPlaces, ref bonusPresentationState);
 
