@@ -107,6 +107,8 @@ public sealed class CharacterAfflictions
         Poison,
         Drowsy,
         Curse,
+        /// <summary>Carried by the petrify segment, whose amount is CharacterData.petrifyAmount.</summary>
+        Petrify,
     }
 
     /// <summary>Each status as a fraction of the bar, indexed by StatusType.</summary>
