@@ -43,11 +43,12 @@ public sealed class StaminaBar : MonoBehaviour
             return;
 
         var barSize = ((RectTransform)transform).sizeDelta;
+        var segments = afflictions ?? new BarAffliction[0];
         var x = Mathf.Max(0f, character.data.currentStamina) * barSize.x;
-        foreach (var segment in afflictions ?? new BarAffliction[0])
+        foreach (var segment in segments)
             x = Place(segment, character.refs.afflictions.GetCurrentStatus(segment.afflictionType), x, barSize);
         // Petrify is kept on the scale it is shown on, 0 to 100.
-        if (petrifyAffliction != null && System.Array.IndexOf(afflictions ?? new BarAffliction[0], petrifyAffliction) < 0)
+        if (petrifyAffliction != null && System.Array.IndexOf(segments, petrifyAffliction) < 0)
             Place(petrifyAffliction, character.data.petrifyAmount / 100f, x, barSize);
     }
 
