@@ -272,10 +272,11 @@ namespace BepInEx.Configuration
             foreach (var rawLine in File.ReadAllLines(ConfigFilePath))
             {
                 var line = rawLine.Trim();
+                var equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.IndexOf('=') > 0)
-                    fileValues[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && equals > 0)
+                    fileValues[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
     }

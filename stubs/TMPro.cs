@@ -17,7 +17,6 @@ namespace TMPro
     public enum TextWrappingModes
     {
         NoWrap,
-        Normal,
     }
 
     public enum TextOverflowModes
