@@ -77,7 +77,7 @@ internal static class HudLabelRowLayout
         {
             var rowY = rowYs[orderWorkspace[start]];
             var end = start + 1;
-            while (end < count && System.Math.Abs(rowYs[orderWorkspace[end]] - rowY) <= rowTolerance)
+            while (end < count && Math.Abs(rowYs[orderWorkspace[end]] - rowY) <= rowTolerance)
                 end++;
 
             // Re-sort each group by center alone, since labels with slightly different Y inside
@@ -104,7 +104,7 @@ internal static class HudLabelRowLayout
             {
                 var index = orderWorkspace[orderIndex];
                 // Negative widths count as zero so a bad measurement cannot invert left and right.
-                var halfWidth = System.Math.Max(0f, widths[index]) * 0.5f;
+                var halfWidth = Math.Max(0f, widths[index]) * 0.5f;
                 var left = centers[index] - halfWidth;
                 var right = centers[index] + halfWidth;
                 var selectedLane = -1;

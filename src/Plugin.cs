@@ -149,7 +149,7 @@ public sealed class Plugin : BaseUnityPlugin
         return entry;
     }
 
-    private static void OnDisplaySettingChanged(object? sender, System.EventArgs eventArgs)
+    private static void OnDisplaySettingChanged(object? sender, EventArgs eventArgs)
     {
         // Readers compare this counter with their last seen value to know settings changed without
         // subscribing themselves.

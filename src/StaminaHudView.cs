@@ -140,7 +140,7 @@ namespace StaminaStatsTalvara
                 UpdateOverlay();
                 consecutiveUpdateFailures = 0;
             }
-            catch (System.Exception exception)
+            catch (Exception exception)
             {
                 // Hides the overlay on failure so a half-updated frame is not left on screen.
                 SetOverlayVisible(false);
@@ -756,8 +756,7 @@ namespace StaminaStatsTalvara
                     labelOrderWorkspace,
                     laneRightWorkspace);
             }
-            float fontSize = Plugin.AfflictionFontSize.Value;
-            float labelHeight = fontSize + 8f;
+            float labelHeight = Plugin.AfflictionFontSize.Value + 8f;
             float laneStep = HudLabelLayout.CalculateLaneStep(Plugin.AfflictionFontSize.Value);
             // Extra lanes stack away from the bar in the same direction as the configured offset:
             // down when it is zero or negative.
