@@ -750,8 +750,8 @@ namespace StaminaStatsTalvara
                     labelBaseY,
                     activeLabelCount,
                     laneCount,
-                    LabelRowTolerance,
                     LabelGap,
+                    LabelRowTolerance,
                     labelLanes,
                     labelOrderWorkspace,
                     laneRightWorkspace);
